@@ -13,8 +13,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Media.Animation;
 using System.Xml;
-using GameUpdater.Annotations;
+using JetBrains.Annotations;
 using GameUpdater.Zip.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 
 namespace GameUpdater {
     public sealed class Download : INotifyPropertyChanged {
