@@ -126,6 +126,8 @@ namespace GameUpdater {
             SimpleCheckActive = true;
             FullCheckActive = true;
             StartActive = true;
+            _myWebClient.DownloadProgressChanged += ProgressChanged;
+            _myWebClient.DownloadFileCompleted += FileCompleted;
         }
         private static volatile Download _instance;
         private string _label;
@@ -467,8 +469,6 @@ namespace GameUpdater {
                 Task.Factory.StartNew(() => {
                     try
                     {
-                        _myWebClient.DownloadProgressChanged += ProgressChanged;
-                        _myWebClient.DownloadFileCompleted += FileCompleted;
                         _myWebClient.DownloadFileAsync(new Uri(newUpdaterUrl), Globals.selfArchive ? appExeName + ".zip" : "new." + appExeName);
                     } catch(WebException) {
                         isUpdaterURL = false;
@@ -523,9 +523,6 @@ namespace GameUpdater {
         }
 
         public bool StartDownloadFilesList(bool full, bool other = false) {
-            _myWebClient.DownloadProgressChanged += ProgressChanged;
-            _myWebClient.DownloadFileCompleted += FileCompleted;
-
             string xmlPath = "update.xml";
             var reader = new XmlTextReader(xmlPath);
             reader.XmlResolver = null;
