@@ -237,7 +237,7 @@ namespace GameUpdater {
 
         void _worker_DoWork(object sender, DoWorkEventArgs e) {
             if (!StartDownloadFilesList(false)) return;
-            StartUpdateSystem(true);
+            if (!StartUpdateSystem(true)) return;
             AutoStartGame();
         }
 
@@ -414,7 +414,7 @@ namespace GameUpdater {
 
         public bool CheckSelf()
         {
-            bool isUpdaterURL = true;
+            bool isUpdaterURL;
 
             string appExeName = Path.GetFileName(Assembly.GetExecutingAssembly().CodeBase);
             var tmpFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "new." + appExeName);
@@ -454,8 +454,9 @@ namespace GameUpdater {
             }
 
             var newUpdaterUrl = Globals.updaterURL;
+            isUpdaterURL = IsUrlExist(newUpdaterUrl, 5000);
 
-            if(!IsUrlExist(newUpdaterUrl, 5000) && Globals.useReservUpdate)
+            if(!isUpdaterURL && Globals.useReservUpdate)
             {
                 newUpdaterUrl = Globals.reserv_updaterURL;
 
