@@ -139,6 +139,7 @@ namespace GameUpdater {
         private bool _fullCheckActive;
         private bool _startActive;
         private bool _animStarted;
+        private bool _statusStarted;
         private bool _selfCheck;
         private readonly ManualResetEvent _ma = new ManualResetEvent(false);
         private readonly WebClient _myWebClient = new WebClient();
@@ -359,24 +360,26 @@ namespace GameUpdater {
         }
 
         public void Refresh() {
-            if (Globals.useLoginStatus)
+            if (Globals.useLoginStatus && !_statusStarted)
             {
                 var ts = new ThreadStart(pingLogin);
                 var t = new Thread(ts) { IsBackground = true };
                 t.Start();
             }
-            if (Globals.useGameStatus)
+            if (Globals.useGameStatus && !_statusStarted)
             {
                 var ts = new ThreadStart(pingGame);
                 var t = new Thread(ts) { IsBackground = true };
                 t.Start();
             }
-            if (Globals.useOnline)
+            if (Globals.useOnline && !_statusStarted)
             {
                 var ts = new ThreadStart(pingOnline);
                 var t = new Thread(ts) { IsBackground = true };
                 t.Start();
             }
+            // The status threads run for as long as useAutorefresh holds, so they start once.
+            if (Globals.useAutorefresh) _statusStarted = true;
             if (Globals.useAnimation && !_animStarted)
             {
                 _animStarted = true;
@@ -466,17 +469,20 @@ namespace GameUpdater {
             if(isUpdaterURL)
             {
                 _ma.Reset();
+                _download_error = false;
 
                 Task.Factory.StartNew(() => {
                     try
                     {
                         _myWebClient.DownloadFileAsync(new Uri(newUpdaterUrl), Globals.selfArchive ? appExeName + ".zip" : "new." + appExeName);
-                    } catch(WebException) {
+                    } catch(Exception) {
                         isUpdaterURL = false;
+                        _ma.Set();
                     }
                 });
 
                 _ma.WaitOne();
+                if (_download_error) isUpdaterURL = false;
             }
 
             if(!isUpdaterURL)
@@ -694,7 +700,7 @@ namespace GameUpdater {
                 if (!passed) {
                     if (!File.Exists(tmppach) || GetMd5HashFromFile(tmppach) != pair.Value) {
                         statusLabel(8, url);
-                        var savePath = archive.Replace(AppDomain.CurrentDomain.BaseDirectory, "");
+                        var savePath = archive;
                         savePath = savePath.Substring(0, savePath.LastIndexOf("\\", StringComparison.Ordinal));
                         if (!downloadFile(_download_url + url + ".zip", archive)) {
                             if (Cancel) {
@@ -792,11 +798,12 @@ namespace GameUpdater {
                         if (info.Directory != null && !info.Directory.Exists) {
                             info.Directory.Create();
                         }
-                        var fileStreamOut = info.Create();
-                        var bytes = new byte[zipInStream.Length];
-                        zipInStream.Read(bytes, 0, bytes.Length);
-                        fileStreamOut.Write(bytes, 0, bytes.Length);
-                        fileStreamOut.Close();
+                        using (var fileStreamOut = info.Create()) {
+                            var bytes = new byte[zipInStream.Length];
+                            int read = 0, count;
+                            while (read < bytes.Length && (count = zipInStream.Read(bytes, read, bytes.Length - read)) > 0) read += count;
+                            fileStreamOut.Write(bytes, 0, bytes.Length);
+                        }
                     }
                     entry = zipInStream.GetNextEntry();
                 }
@@ -896,6 +903,7 @@ namespace GameUpdater {
                     socket.Close();
                     connected = true;
                 } else {
+                    socket.Close();
                     connected = false;
                 }
             }

@@ -172,12 +172,18 @@ namespace GameUpdater.Tests {
         }
 
         [Fact]
-        public void CheckSelfFailsWhenTheVersionOrTheUpdaterIsMissing() {
+        public void CheckSelfFailsWhenTheVersionOrTheUpdaterIsMissingOrBroken() {
             Assert.False(_download.CheckSelf());
             Assert.Equal(UILanguage.GetVariable(5), _download.Label);
 
             _download.statusLabel(0);
             _server.Files["/version.txt"] = Encoding.UTF8.GetBytes(Globals.currentVersion + ".1");
+            Assert.False(_download.CheckSelf());
+            Assert.Equal(UILanguage.GetVariable(5), _download.Label);
+
+            _download.statusLabel(0);
+            _server.Files["/updater.exe"] = Encoding.UTF8.GetBytes("new updater");
+            _server.Broken = "/updater.exe";
             Assert.False(_download.CheckSelf());
             Assert.Equal(UILanguage.GetVariable(5), _download.Label);
         }

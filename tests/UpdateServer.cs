@@ -14,7 +14,7 @@ namespace GameUpdater.Tests {
     /// <summary>
     /// An update server on a loopback port: it serves Files by path (repeated slashes merged),
     /// answers 404 for the rest, and records each path asked for. The answer for Stall stops
-    /// after its first byte until the server is disposed.
+    /// after its first byte until the server is disposed; a GET of Broken gets a server error.
     /// </summary>
     public sealed class UpdateServer : IDisposable {
         private readonly HttpListener _listener = new HttpListener();
@@ -24,6 +24,7 @@ namespace GameUpdater.Tests {
         public readonly List<string> Requests = new List<string>();
         public readonly ManualResetEventSlim Stalled = new ManualResetEventSlim();
         public string Stall;
+        public string Broken;
 
         public UpdateServer() {
             _listener.Prefixes.Add(Url);
@@ -82,7 +83,9 @@ namespace GameUpdater.Tests {
             var response = context.Response;
             byte[] body;
             try {
-                if (!Files.TryGetValue(path, out body)) {
+                if (path == Broken && context.Request.HttpMethod != "HEAD") {
+                    response.StatusCode = 500;
+                } else if (!Files.TryGetValue(path, out body)) {
                     response.StatusCode = 404;
                 } else {
                     response.ContentLength64 = body.Length;
