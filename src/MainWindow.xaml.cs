@@ -25,6 +25,9 @@ namespace GameUpdater
 
         public MainWindow()
             {
+            // Every relative path here and in Download is a file of the launcher's folder, also
+            // when it is started elevated or from a shortcut with another working directory.
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             string fileName = System.IO.Path.GetFileName(System.Reflection.Assembly.GetExecutingAssembly().CodeBase);
 
             // A copy whose name starts with "new." is a freshly downloaded updater. It replaces
@@ -204,8 +207,7 @@ namespace GameUpdater
                 // WSH window style 1 is a normal window.
                 shortcut.WindowStyle = 1;
                 shortcut.Description = Globals.updaterName;
-                // The shortcut starts in the launcher's current directory at the time of creation,
-                // not necessarily in the folder of the executable.
+                // The shortcut starts in the launcher's current directory, which is its own folder.
                 shortcut.WorkingDirectory = Environment.CurrentDirectory;
                 shortcut.Save();
                 }
@@ -495,7 +497,15 @@ namespace GameUpdater
                 IniFiles.SetValue("LanguageSet", "Language", UILanguage.isRUS() ? Globals.rusForIni : Globals.engForIni, file);
                 }
 
-            StartGame();
+            // If the user declines the elevation prompt, the launcher stays open.
+            try
+                {
+                StartGame();
+                }
+            catch (System.ComponentModel.Win32Exception)
+                {
+                return;
+                }
             System.Windows.Application curApp = System.Windows.Application.Current;
             // The launcher closes right after starting the game. Nothing here waits for the game
             // process.
