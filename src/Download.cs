@@ -141,7 +141,7 @@ namespace GameUpdater {
         private bool _animStarted;
         private bool _statusStarted;
         private bool _selfCheck;
-        private readonly ManualResetEvent _ma = new ManualResetEvent(false);
+        private readonly ManualResetEvent _downloadDone = new ManualResetEvent(false);
         private readonly WebClient _myWebClient = new WebClient();
         private bool _download_error;
         private string _download_url;
@@ -468,7 +468,7 @@ namespace GameUpdater {
 
             if(isUpdaterURL)
             {
-                _ma.Reset();
+                _downloadDone.Reset();
                 _download_error = false;
 
                 Task.Factory.StartNew(() => {
@@ -477,11 +477,11 @@ namespace GameUpdater {
                         _myWebClient.DownloadFileAsync(new Uri(newUpdaterUrl), Globals.selfArchive ? appExeName + ".zip" : "new." + appExeName);
                     } catch(Exception) {
                         isUpdaterURL = false;
-                        _ma.Set();
+                        _downloadDone.Set();
                     }
                 });
 
-                _ma.WaitOne();
+                _downloadDone.WaitOne();
                 if (_download_error) isUpdaterURL = false;
             }
 
@@ -502,9 +502,9 @@ namespace GameUpdater {
                 unzipFile(newSelfArchive, AppDomain.CurrentDomain.BaseDirectory, Globals.selfPassword);
             }
 
-            var updateProccess = new ProcessStartInfo {Verb = "runas", FileName = tmpFile, UseShellExecute = true};
+            var updateProcess = new ProcessStartInfo {Verb = "runas", FileName = tmpFile, UseShellExecute = true};
 
-            Process.Start(updateProccess);
+            Process.Start(updateProcess);
 
             Process.GetCurrentProcess().Kill();
             return false;
@@ -675,10 +675,10 @@ namespace GameUpdater {
                 Value2 += 1;
                 var url = pair.Key.Replace("\\", "/");
                 var path = AppDomain.CurrentDomain.BaseDirectory + pair.Key.Substring(1, pair.Key.LastIndexOf("\\", StringComparison.Ordinal));
-                var tmppach = path + url.Substring(url.LastIndexOf("/", StringComparison.Ordinal) + 1);
-                var archive = tmppach + ".zip";
+                var filePath = path + url.Substring(url.LastIndexOf("/", StringComparison.Ordinal) + 1);
+                var archive = filePath + ".zip";
 
-                if (!IsWithin(AppDomain.CurrentDomain.BaseDirectory, tmppach)) {
+                if (!IsWithin(AppDomain.CurrentDomain.BaseDirectory, filePath)) {
                     statusLabel(6);
                     return setCancel();
                 }
@@ -691,14 +691,14 @@ namespace GameUpdater {
                 var passed = false;
                 for (i = 0; i < Globals.softCheck.Length; i++)
                 {
-                    if (tmppach.ToLower().Contains(Globals.softCheck[i]))
+                    if (filePath.ToLower().Contains(Globals.softCheck[i]))
                     {
                         passed = true;
                         break;
                     }
                 }
                 if (!passed) {
-                    if (!File.Exists(tmppach) || GetMd5HashFromFile(tmppach) != pair.Value) {
+                    if (!File.Exists(filePath) || GetMd5HashFromFile(filePath) != pair.Value) {
                         statusLabel(8, url);
                         var savePath = archive;
                         savePath = savePath.Substring(0, savePath.LastIndexOf("\\", StringComparison.Ordinal));
@@ -709,18 +709,18 @@ namespace GameUpdater {
                             }
 
                             if (Globals.useReservUpdate) {
-                                var newChanle = "";
+                                var newChannel = "";
                                 if (!onlySystem) {
-                                    newChanle = Globals.reserv_fullUpdateURL;
+                                    newChannel = Globals.reserv_fullUpdateURL;
                                 } else if (other)
                                 {
-                                    newChanle = Globals.reserv_otherUpdateURL;
+                                    newChannel = Globals.reserv_otherUpdateURL;
                                 }
                                 else {
-                                    newChanle = Globals.reserv_fastUpdateURL;
+                                    newChannel = Globals.reserv_fastUpdateURL;
                                 }
 
-                                if (!downloadFile(newChanle + url + ".zip", archive)) {
+                                if (!downloadFile(newChannel + url + ".zip", archive)) {
                                     if (Cancel) {
                                         statusLabel(1);
                                         return setCancel();
@@ -766,9 +766,9 @@ namespace GameUpdater {
                 _download_error = false;
                 if (Cancel) return false;
                 count++;
-                _ma.Reset();
+                _downloadDone.Reset();
                 _myWebClient.DownloadFileAsync(new Uri(URL), savePath);
-                _ma.WaitOne();
+                _downloadDone.WaitOne();
                 if (Cancel) {
                     return false;
                 }
@@ -831,7 +831,7 @@ namespace GameUpdater {
         private void FileCompleted(object sender, AsyncCompletedEventArgs e) {
             if (e.Error != null) _download_error = true;
 
-            _ma.Set();
+            _downloadDone.Set();
             Value1 = 100;
         }
 
@@ -870,8 +870,8 @@ namespace GameUpdater {
                 getRequest.Accept = "image/gif, image/x-xbitmap, image/jpeg, image/pjpeg, application/x-shockwave-flash, application/vnd.ms-excel, application/vnd.ms-powerpoint, application/msword, */*";
                 getRequest.Headers.Add("Accept-Language", "ru");
                 WebResponse getResponse = getRequest.GetResponse();
-                using (Stream strem = getResponse.GetResponseStream()) {
-                    if (strem != null) using (var sr = new StreamReader(strem)) {
+                using (Stream stream = getResponse.GetResponseStream()) {
+                    if (stream != null) using (var sr = new StreamReader(stream)) {
                         source = sr.ReadToEnd();
                     }
                 }

@@ -37,23 +37,23 @@ namespace GameUpdater
                 {//копипаст файла в автоапдейтере
 
                     {
-                    string orginalFileName = fileName.Replace("new.", "");
+                    string originalFileName = fileName.Replace("new.", "");
                     // The loop has no retry limit. If the old file cannot be deleted, the
                     // constructor keeps retrying here until the delete succeeds.
-                    while (File.Exists(orginalFileName))
+                    while (File.Exists(originalFileName))
                         {
                         try
                             {
-                            File.Delete(orginalFileName);
+                            File.Delete(originalFileName);
                             }
                         catch
                             {
                             }
                         }
 
-                    File.Copy(fileName, orginalFileName);
+                    File.Copy(fileName, originalFileName);
 
-                    String file = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, orginalFileName);
+                    String file = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, originalFileName);
 
                     ProcessStartInfo startInfo = new ProcessStartInfo
                                                      {
