@@ -63,10 +63,9 @@ namespace GameUpdater
                                                      };
 
                     Process.Start(startInfo);
-                    System.Windows.Application curApp = System.Windows.Application.Current;
                     // Shutdown does not end this constructor, so the return below is what stops
                     // the window from initializing in the instance that is about to exit.
-                    curApp.Shutdown();
+                    System.Windows.Application.Current.Shutdown();
 
                     return;
                     }
@@ -506,10 +505,9 @@ namespace GameUpdater
                 {
                 return;
                 }
-            System.Windows.Application curApp = System.Windows.Application.Current;
             // The launcher closes right after starting the game. Nothing here waits for the game
             // process.
-            curApp.Shutdown();
+            System.Windows.Application.Current.Shutdown();
             }
 
 
@@ -527,8 +525,7 @@ namespace GameUpdater
 
             System.Threading.Thread.Sleep(100);
 
-            System.Windows.Application curApp = System.Windows.Application.Current;
-            curApp.Shutdown();
+            System.Windows.Application.Current.Shutdown();
             }
 
         private void ButtonCheck_Click(object sender, RoutedEventArgs e)
