@@ -700,8 +700,7 @@ namespace GameUpdater {
                 if (!passed) {
                     if (!File.Exists(filePath) || GetMd5HashFromFile(filePath) != pair.Value) {
                         statusLabel(8, url);
-                        var savePath = archive;
-                        savePath = savePath.Substring(0, savePath.LastIndexOf("\\", StringComparison.Ordinal));
+                        var savePath = archive.Substring(0, archive.LastIndexOf("\\", StringComparison.Ordinal));
                         if (!downloadFile(_download_url + url + ".zip", archive)) {
                             if (Cancel) {
                                 statusLabel(1);
